@@ -20,7 +20,7 @@ namespace SkypePad
         private System.ComponentModel.IContainer components;
 
         private struct COPYDATASTRUCT {
-            public int dwData;
+            public System.IntPtr dwData;
             public int cbData;
             public System.IntPtr lpData;
         }
@@ -93,7 +93,7 @@ namespace SkypePad
                 // side's one-byte trim.
                 byte[] ByteArray = System.Text.UTF8Encoding.UTF8.GetBytes(message + "\0");
                 SkypeBridge.COPYDATASTRUCT cpData;
-                cpData.dwData = 0;
+                cpData.dwData = System.IntPtr.Zero;
                 cpData.lpData = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(ByteArray.Length);
                 System.Runtime.InteropServices.Marshal.Copy(ByteArray, 0, cpData.lpData, ByteArray.Length);
                 cpData.cbData = ByteArray.Length;
