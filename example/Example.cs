@@ -37,9 +37,9 @@ namespace SkypePad
         [STAThread]
         static void Main(string[] args)
         {
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             // The user32 stand-in delivers messages only within one process, so the client
             // stand-in lives here too.
-            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             new SkypeClient();
             Application.Run(new Example(args));
         }
