@@ -77,9 +77,7 @@ namespace SkypePad
                 // throw.
                 Buffer = new byte[cpData.cbData - 1];
                 System.Runtime.InteropServices.Marshal.Copy(cpData.lpData, Buffer, 0, cpData.cbData - 1);
-                string strMessage;
-                strMessage = System.Text.UTF8Encoding.UTF8.GetString(Buffer);
-                OnSkypeMessage(strMessage);
+                OnSkypeMessage(System.Text.UTF8Encoding.UTF8.GetString(Buffer));
                 m.Result = new System.IntPtr(1);
             }
         }
