@@ -112,7 +112,7 @@ namespace SkypePad
         {
             // Broadcast discovery is posted and does not wait; the answer arrives later as an
             // attach message in WndProc.
-            PostMessage(HWND_BROADCAST, WM_SKYPECONTROL_DISCOVER, this.Handle, new System.IntPtr(0));
+            PostMessage(HWND_BROADCAST, WM_SKYPECONTROL_DISCOVER, this.Handle, System.IntPtr.Zero);
         }
 
         protected virtual void OnConnectToSkype(int status)
